@@ -225,7 +225,7 @@ namespace DemigodModTweaks
         {
             // Only patches made under this plugin's GUID are removed. harmony is null if Awake
             // stopped before creating it.
-            if (harmony != null) harmony.UnpatchSelf();
+            if (harmony != null) harmony.UnpatchAll(GUID);
         }
     }
 

@@ -1,0 +1,50 @@
+// Stand-in for Unity's immediate-mode GUI: GUILayout writes each label as a line of text on the
+// console, with rich-text tags kept as they are.
+using System;
+
+namespace UnityEngine
+{
+    public class GUIStyle
+    {
+        public bool richText;
+        public int fontSize;
+        public bool wordWrap;
+        public GUIStyle() { }
+        public GUIStyle(GUIStyle other) { richText = other.richText; fontSize = other.fontSize; wordWrap = other.wordWrap; }
+    }
+
+    public class GUISkin
+    {
+        public GUIStyle label = new GUIStyle { fontSize = 14 };
+        public GUIStyle button = new GUIStyle { fontSize = 14 };
+    }
+
+    public class GUILayoutOption { }
+
+    public static class GUI
+    {
+        static readonly GUISkin skinDefault = new GUISkin();
+        public static GUISkin skin
+        {
+            get
+            {
+                if (!Loop.inGui) throw new ArgumentException("You can only call GUI functions from inside OnGUI.");
+                return skinDefault;
+            }
+        }
+        public static Color color { get; set; } = Color.white;
+    }
+
+    public static class GUILayout
+    {
+        public static Action<string> Output = Console.WriteLine;
+        public static void Label(string text, params GUILayoutOption[] options) { Output(text); }
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { Output(text); }
+        public static bool Button(string text, params GUILayoutOption[] options) { Output("[" + text + "]"); return false; }
+        public static void BeginHorizontal(params GUILayoutOption[] options) { }
+        public static void EndHorizontal() { }
+        public static void BeginVertical(params GUILayoutOption[] options) { }
+        public static void EndVertical() { }
+        public static GUILayoutOption ExpandWidth(bool expand) { return new GUILayoutOption(); }
+    }
+}
