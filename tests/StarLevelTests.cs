@@ -72,12 +72,13 @@ namespace Tests
             WithZones((near, far) =>
             {
                 Dirty = false;
-                int sent = Count("Sent "), drawn = Count("Zone overlay drawn");
+                const string line = "Sent 1 zone level(s) to clients: [0..3000 x -1500..1500] L2";
+                int sent = Count("Sent "), drawn = Count("Zone overlay drawn"), exact = Count(line);
                 ApplyDeaths();
                 Assert.Equal(2, Level(near));
                 Assert.Equal(9, Level(far));
                 Assert.Equal(sent + 1, Count("Sent "));
-                Assert.Equal(1, Count("Sent 1 zone level(s) to clients: [0..3000 x -1500..1500] L2"));
+                Assert.Equal(exact + 1, Count(line));
                 Assert.True(Dirty);
                 Assert.Equal(drawn + 1, Count("Zone overlay drawn"));
 
@@ -108,6 +109,7 @@ namespace Tests
 
                 Caps.BoxedValue = "1500:2, 5000:3, 7500:5";
                 SetLevel(near, 5);
+                bool host = ZNet.instance.m_isServer;
                 ZNet.instance.m_isServer = false;
                 try
                 {
@@ -117,7 +119,7 @@ namespace Tests
                     Assert.Equal(1.2f, (float)bonus.Invoke(near, null), 4);
                     Assert.Equal(2.6f, (float)bonus.Invoke(far, null), 4);
                 }
-                finally { ZNet.instance.m_isServer = true; }
+                finally { ZNet.instance.m_isServer = host; }
             });
         }
 
