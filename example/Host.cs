@@ -27,10 +27,11 @@ namespace Example
         public static string NewGameDir(params string[] leaveOut)
         {
             string dir = Path.Combine(Path.GetTempPath(), "dmt-game-" + Path.GetRandomFileName());
-            Paths.SetGameRoot(dir);
+            string plugins = Path.Combine(dir, "BepInEx", "plugins");
+            Directory.CreateDirectory(plugins);
             foreach (string dll in Directory.GetFiles(Path.Combine(BuiltGameDir, "BepInEx", "plugins"), "*.dll"))
                 if (!leaveOut.Contains(Path.GetFileName(dll)))
-                    File.Copy(dll, Path.Combine(Paths.PluginPath, Path.GetFileName(dll)));
+                    File.Copy(dll, Path.Combine(plugins, Path.GetFileName(dll)));
             return dir;
         }
 
