@@ -184,7 +184,7 @@ namespace UnityEngine
         {
             foreach (Transform ch in transform.children.ToArray()) ch.gameObject.Kill();
             if (transform.parent != null) transform.parent.children.Remove(transform);
-            foreach (Component c in components.ToArray()) c.Kill();
+            foreach (Component c in components.AsEnumerable().Reverse().ToArray()) c.Kill();
             destroyed = true;
             live.Remove(this);
         }
