@@ -12,6 +12,7 @@ public class Attack
     public float m_attackEitr;
     public float m_reloadTime = 2f;
     public float m_drawDurationMin = 1f;
+    public float m_animationSpeed = 1f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetLevelDamageFactor()

@@ -14,6 +14,7 @@ public class Character : MonoBehaviour
     public bool m_boss;
     public bool m_tamed;
     public Faction m_faction = Faction.AnimalsVeg;
+    public bool m_groundContact = true;
 
     float m_currentHealth = -1f;
     SEMan m_seman;
@@ -131,5 +132,10 @@ public class Character : MonoBehaviour
     public virtual bool IsBlocking()
     {
         return false;
+    }
+
+    public bool IsOnGround()
+    {
+        return m_groundContact && !IsAttached();
     }
 }

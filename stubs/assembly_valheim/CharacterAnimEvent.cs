@@ -23,5 +23,7 @@ public class CharacterAnimEvent : MonoBehaviour
     {
         if (m_character == null || m_animator == null) return;
         m_animator.speed = m_character.IsDead() ? 0f : 1f;
+        Humanoid humanoid = m_character as Humanoid;
+        if (humanoid != null && humanoid.m_currentAttack != null) m_animator.speed *= humanoid.m_currentAttack.m_animationSpeed;
     }
 }
