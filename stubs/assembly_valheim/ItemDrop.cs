@@ -1,4 +1,5 @@
 // Stand-in for the game's ItemDrop: an item prefab's component, its item data and the data shared by every copy.
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -47,6 +48,7 @@ public class ItemDrop : MonoBehaviour
         public float m_durability = 100f;
         public bool m_equipped;
         public GameObject m_dropPrefab;
+        public Dictionary<string, string> m_customData = new Dictionary<string, string>();
 
         public ItemData Clone()
         {
