@@ -265,13 +265,18 @@ namespace Tests
         }
 
         [Fact]
-        public void EmptiedGemFileStaysEmpty()
+        public void EmptiedGemFileStaysEmptyAndABrokenOneLeavesGemsAlone()
         {
             string dir = Host.NewGameDir();
             string file = Path.Combine(dir, "BepInEx", "config", "nordara.demigodmod.gems.yml");
             File.WriteAllText(file, "");
             Assert.Contains("Gem Rework ready: our gem effects registered", Game.RunExample(dir));
             Assert.Equal("", File.ReadAllText(file));
+
+            File.WriteAllText(file, "weapon scholar: [ sword");
+            string run = Game.RunExample(dir, "key F1");
+            Assert.Contains("Gem Rework failed, Jewelcrafting gems left as they were", run);
+            Assert.Contains("Gem Rework: off (error, see log)", run);
         }
 
         [Fact]
