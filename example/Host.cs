@@ -29,6 +29,7 @@ namespace Example
             string dir = Path.Combine(Path.GetTempPath(), "dmt-game-" + Path.GetRandomFileName());
             string plugins = Path.Combine(dir, "BepInEx", "plugins");
             Directory.CreateDirectory(plugins);
+            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
             foreach (string dll in Directory.GetFiles(Path.Combine(BuiltGameDir, "BepInEx", "plugins"), "*.dll"))
                 if (!leaveOut.Contains(Path.GetFileName(dll)))
                     File.Copy(dll, Path.Combine(plugins, Path.GetFileName(dll)));
