@@ -237,6 +237,7 @@ namespace Tests
         public void HomeForgeIsBuiltFromTheHammerWithItsCost()
         {
             var forge = ZNetScene.instance.GetPrefab("dmt_home_forge");
+            Assert.NotSame(ZNetScene.instance.GetPrefab("foe_forge"), forge);
             Assert.NotNull(forge.GetComponent<CraftingStation>());
             var hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
             Assert.Contains(forge, hammer.m_pieces);
