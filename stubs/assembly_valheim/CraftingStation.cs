@@ -31,4 +31,18 @@ public class CraftingStation : MonoBehaviour
 public class Container : MonoBehaviour
 {
     public string m_name = "Container";
+    public int m_width = 4;
+    public int m_height = 2;
+
+    Inventory m_inventory;
+
+    void Awake()
+    {
+        m_inventory = new Inventory(m_name, null, m_width, m_height);
+    }
+
+    public Inventory GetInventory()
+    {
+        return m_inventory;
+    }
 }

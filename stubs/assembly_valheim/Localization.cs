@@ -29,6 +29,7 @@ public class Localization
         if (string.IsNullOrEmpty(language)) return false;
         m_translations.Clear();
         m_cache.EvictAll();
+        if (language == "English") foreach (KeyValuePair<string, string> w in GameWords.English) m_translations[w.Key] = w.Value;
         return true;
     }
 
