@@ -136,7 +136,10 @@ namespace Tests
         public void CraftMaxCountsChestsInRangeThatMayBePulled()
         {
             Func<int> available = () => (int)AccessTools.Method("MultiCraft.Helper:GetAvailableItems").Invoke(null, new object[] { "$item_wood" });
-            var exclusions = Chainloader.PluginInfos["Azumatt.AzuCraftyBoxes"].Instance.Config["2 - CraftyBoxes", "Pull exclusions"];
+            var azu = Chainloader.PluginInfos["Azumatt.AzuCraftyBoxes"].Instance.Config;
+            var exclusions = azu["2 - CraftyBoxes", "Pull exclusions"];
+            var range = azu["2 - CraftyBoxes", "Container Range"];
+            object range0 = range.BoxedValue, exclusions0 = exclusions.BoxedValue;
             var running = AccessTools.Field(AccessTools.TypeByName("MultiCraft.Helper"), "CraftFromContainersRunning");
             Inventory bag = Player.m_localPlayer.GetInventory();
             GameObject near = Make("piece_chest_wood", new Vector3(-390f, 0f, -400f));
@@ -150,10 +153,14 @@ namespace Tests
                 {
                     Host.Step();
                     Assert.Equal(25, available());
+                    range.BoxedValue = 40f;
+                    Host.Step();
+                    Assert.Equal(45, available());
+                    range.BoxedValue = range0;
                     exclusions.BoxedValue = "piece_chest_wood:Wood";
                     Host.Step();
                     Assert.Equal(5, available());
-                    exclusions.BoxedValue = "";
+                    exclusions.BoxedValue = exclusions0;
                     running.SetValue(null, true);
                     Host.Step();
                     Assert.Equal(5, available());
@@ -161,7 +168,8 @@ namespace Tests
             }
             finally
             {
-                exclusions.BoxedValue = "";
+                exclusions.BoxedValue = exclusions0;
+                range.BoxedValue = range0;
                 running.SetValue(null, false);
                 bag.RemoveItem("$item_wood", 5);
                 UnityEngine.Object.Destroy(near);
