@@ -66,6 +66,7 @@ namespace Example
             hammerItem.m_dropPrefab = hammer;
             player.GetInventory().AddItem(hammerItem);
             WorldForge.Build();
+            WorldBuilding.Build();
         }
 
         // A prefab: kept under an inactive root, so it never wakes or updates itself.
