@@ -65,6 +65,7 @@ namespace Example
             ItemDrop.ItemData hammerItem = hammer.GetComponent<ItemDrop>().m_itemData.Clone();
             hammerItem.m_dropPrefab = hammer;
             player.GetInventory().AddItem(hammerItem);
+            WorldWorld.AddGear();
         }
 
         // A prefab: kept under an inactive root, so it never wakes or updates itself.

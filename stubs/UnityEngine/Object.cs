@@ -183,8 +183,8 @@ namespace UnityEngine
         internal void Kill()
         {
             foreach (Transform ch in transform.children.ToArray()) ch.gameObject.Kill();
-            foreach (Component c in components.ToArray()) c.Kill();
             if (transform.parent != null) transform.parent.children.Remove(transform);
+            foreach (Component c in components.ToArray()) c.Kill();
             destroyed = true;
             live.Remove(this);
         }

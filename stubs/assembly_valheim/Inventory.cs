@@ -63,6 +63,7 @@ public class Inventory
         return a != b && a.m_shared.m_name == b.m_shared.m_name && a.m_quality == b.m_quality;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool AddItem(ItemDrop.ItemData item)
     {
         int max = Mathf.Max(1, item.m_shared.m_maxStackSize);

@@ -32,6 +32,12 @@ public class Localization
         return true;
     }
 
+    public void AddWord(string key, string text)
+    {
+        m_translations[key] = text;
+        m_cache.EvictAll();
+    }
+
     public string Localize(string text)
     {
         if (string.IsNullOrEmpty(text)) return text;

@@ -14,6 +14,8 @@ public class ZNet : MonoBehaviour
 
     public bool m_isServer;
     public List<PlayerInfo> m_players = new List<PlayerInfo>();
+    public List<ZNetPeer> m_peers = new List<ZNetPeer>();
+    static readonly long s_uid = System.Environment.TickCount64 & 0xFFFFFF | 1L << 40;
 
     void Awake()
     {
@@ -29,6 +31,25 @@ public class ZNet : MonoBehaviour
     public List<PlayerInfo> GetPlayerList()
     {
         return m_players;
+    }
+
+    public static long GetUID()
+    {
+        return s_uid;
+    }
+
+    // A peer joins: it is added to the peers and the player list.
+    public void AddPeer(ZNetPeer peer)
+    {
+        m_peers.Add(peer);
+        m_players.Add(new PlayerInfo { m_name = peer.m_playerName, m_characterID = new ZDOID(peer.m_uid, 1) });
+    }
+
+    // A peer leaves: it is dropped from the peers and the player list.
+    public void Disconnect(ZNetPeer peer)
+    {
+        m_peers.Remove(peer);
+        m_players.RemoveAll(p => p.m_characterID.UserID == peer.m_uid);
     }
 }
 
