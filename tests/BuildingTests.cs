@@ -16,15 +16,6 @@ namespace Tests
         readonly Game game;
         public BuildingTests(Game game) { this.game = game; }
 
-        static string Output(Action a)
-        {
-            TextWriter old = System.Console.Out;
-            StringWriter w = new StringWriter();
-            System.Console.SetOut(w);
-            try { a(); } finally { System.Console.SetOut(old); }
-            return w.ToString();
-        }
-
         static ItemDrop.ItemData Stack(string prefab, int n)
         {
             ItemDrop.ItemData d = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
@@ -67,7 +58,7 @@ namespace Tests
             GameObject placed = UnityEngine.Object.Instantiate(pile, new Vector3(300f, 0f, 300f), Quaternion.identity);
             try
             {
-                Assert.Matches("nordara_pile_wood 'Wood Pile': inHammer=True .* learned=True", Output(() => Host.Type("dmt_pieces")));
+                Assert.Matches("nordara_pile_wood 'Wood Pile': inHammer=True .* learned=True", Game.Output(() => Host.Type("dmt_pieces")));
                 Assert.True(Player.m_localPlayer.IsRecipeKnown("Wood Pile"));
 
                 Inventory inv = placed.GetComponent<Container>().GetInventory();
@@ -209,31 +200,31 @@ namespace Tests
                 {
                     cam.transform.position = o + Vector3.up * 1.6f;
                     cam.transform.rotation = Quaternion.identity;
-                    Assert.Contains("[TopLeft] Wood wall repaired", Output(() => Host.Type("key G")));
+                    Assert.Contains("[TopLeft] Wood wall repaired", Game.Output(() => Host.Type("key G")));
                     Assert.False(Damaged(a));
-                    Assert.Contains("Wood wall does not need repair", Output(() => Host.Type("key G")));
+                    Assert.Contains("Wood wall does not need repair", Game.Output(() => Host.Type("key G")));
 
                     Damage(a);
-                    Assert.Contains("[Center] Repaired 3 pieces.", Output(() => Host.Type("key LeftShift+G")));
+                    Assert.Contains("[Center] Repaired 3 pieces.", Game.Output(() => Host.Type("key LeftShift+G")));
                     Assert.Equal(new[] { false, false, false, true }, walls.Select(Damaged));
 
                     ward = Make("ward", a.transform.position);
                     ward.AddComponent<PrivateArea>().m_owner = 999;
                     Damage(a);
-                    Assert.Contains("A ward blocks you here.", Output(() => Host.Type("key G")));
+                    Assert.Contains("A ward blocks you here.", Game.Output(() => Host.Type("key G")));
                     UnityEngine.Object.DestroyImmediate(ward);
 
                     Host.Type("key F5");
-                    Assert.DoesNotMatch("(?i)repair|ward|hammer", Output(() => Host.Type("key G")));
+                    Assert.DoesNotMatch("(?i)repair|ward|hammer", Game.Output(() => Host.Type("key G")));
                     Assert.True(Damaged(a));
                     Host.Type("key F5");
 
                     bag.GetAllItems().Remove(hammer);
-                    Assert.Contains("You need a Hammer to repair.", Output(() => Host.Type("key G")));
+                    Assert.Contains("You need a Hammer to repair.", Game.Output(() => Host.Type("key G")));
                     bag.GetAllItems().Add(hammer);
 
                     cam.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
-                    Assert.Contains("Look at a building piece to repair it.", Output(() => Host.Type("key G")));
+                    Assert.Contains("Look at a building piece to repair it.", Game.Output(() => Host.Type("key G")));
                 });
             }
             finally
@@ -269,7 +260,7 @@ namespace Tests
                 Assert.Equal((1, 1), (State(villagers), State(mine)));
                 Host.StepSeconds(2.5f);
                 Assert.Equal((0, 1), (State(villagers), State(mine)));
-                Assert.Matches(@"Villagers Close Doors: on \(closed [1-9]\d* doors this session\)", Output(() => Host.Type("key F1")));
+                Assert.Matches(@"Villagers Close Doors: on \(closed [1-9]\d* doors this session\)", Game.Output(() => Host.Type("key F1")));
             }
             finally
             {

@@ -77,25 +77,6 @@ namespace Tests
 
         static float Factor(Humanoid c) { return new Attack { m_character = c }.GetLevelDamageFactor(); }
 
-        static string StdOut(Action run)
-        {
-            TextWriter old = System.Console.Out;
-            StringWriter w = new StringWriter();
-            System.Console.SetOut(w);
-            try { run(); } finally { System.Console.SetOut(old); }
-            return w.ToString();
-        }
-
-        // What the configuration manager draws on F1, "0 - Status" included.
-        static string Drawn()
-        {
-            StringBuilder sb = new StringBuilder();
-            Action<string> old = GUILayout.Output;
-            GUILayout.Output = line => sb.AppendLine(line);
-            try { Host.Type("key F1"); } finally { GUILayout.Output = old; }
-            return sb.ToString();
-        }
-
         static ConfigEntryBase Setting(string section, string key)
         {
             return Chainloader.PluginInfos["nordara.demigodmod.tweaks"].Instance.Config[section, key];
@@ -136,7 +117,7 @@ namespace Tests
         public void StarRankComesFromThreeTwoStarKillsAndIsKept()
         {
             Player me = NewPlayer(true);
-            string said = StdOut(() =>
+            string said = Game.Output(() =>
             {
                 for (int i = 0; i < 3; i++)
                 {
@@ -156,7 +137,7 @@ namespace Tests
             Player again = NewPlayer(true, me.m_customData);
             UnityEngine.Object.Destroy(me.gameObject);
             Assert.Equal(3.9, again.GetBodyArmor(), 4);
-            Assert.Contains("Star Rank: <color=#ffd84a><b>2</b>", Drawn());
+            Assert.Contains("Star Rank: <color=#ffd84a><b>2</b>", Game.Drawn());
         }
 
         [Fact]
@@ -259,7 +240,7 @@ namespace Tests
             MethodInfo airborne = NorseType("Helper").GetMethod("IsPlayerAirborne");
             Func<int> blocked = () =>
             {
-                Match m = Regex.Match(Drawn(), @"Glide XP Fix: on(, blocked (\d+) fake glide checks)?<");
+                Match m = Regex.Match(Game.Drawn(), @"Glide XP Fix: on(, blocked (\d+) fake glide checks)?<");
                 Assert.True(m.Success);
                 return m.Groups[2].Success ? int.Parse(m.Groups[2].Value) : 0;
             };
@@ -304,7 +285,7 @@ namespace Tests
             };
             Func<long[]> session = () =>
             {
-                Match m = Regex.Match(Drawn(), @"this session (\d+) of (\d+) coins dropped");
+                Match m = Regex.Match(Game.Drawn(), @"this session (\d+) of (\d+) coins dropped");
                 return m.Success ? new[] { long.Parse(m.Groups[1].Value), long.Parse(m.Groups[2].Value) } : new long[2];
             };
             ConfigEntryBase multiplier = Setting("24 - Coin Drops", "Coin drop multiplier");
@@ -343,7 +324,7 @@ namespace Tests
             Host.Step(2);
             Assert.Equal(1.5f, mine.speed, 4);
             Assert.Equal(2f, theirs.speed, 4);
-            Assert.Contains("last attack wanted x2.00, capped to x1.50", Drawn());
+            Assert.Contains("last attack wanted x2.00, capped to x1.50", Game.Drawn());
         }
     }
 }

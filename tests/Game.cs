@@ -2,6 +2,8 @@
 // the example as its own process for a start with other plugins or settings.
 using System.Diagnostics;
 using System.IO;
+using System.Text;
+using UnityEngine;
 using Example;
 using Xunit;
 
@@ -20,6 +22,26 @@ namespace Tests
         }
 
         public string Log { get { return File.ReadAllText(Path.Combine(Dir, "BepInEx", "LogOutput.log")); } }
+
+        // What the console printed while a ran.
+        public static string Output(System.Action a)
+        {
+            TextWriter old = System.Console.Out;
+            StringWriter w = new StringWriter();
+            System.Console.SetOut(w);
+            try { a(); } finally { System.Console.SetOut(old); }
+            return w.ToString();
+        }
+
+        // The lines the configuration manager draws when F1 is pressed.
+        public static string Drawn()
+        {
+            StringBuilder sb = new StringBuilder();
+            System.Action<string> old = GUILayout.Output;
+            GUILayout.Output = line => sb.AppendLine(line);
+            try { Host.Type("key F1"); } finally { GUILayout.Output = old; }
+            return sb.ToString();
+        }
 
         public string ConfigFile(string name) { return Path.Combine(Dir, "BepInEx", "config", name); }
 

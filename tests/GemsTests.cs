@@ -42,15 +42,6 @@ namespace Tests
             Host.Step();
         }
 
-        static string Captured(Action a)
-        {
-            var w = new StringWriter();
-            var old = System.Console.Out;
-            System.Console.SetOut(w);
-            try { a(); } finally { System.Console.SetOut(old); }
-            return w.ToString();
-        }
-
         static float Xp(ST skill) { float m = 1f; P.GetSEMan().ModifyRaiseSkill(skill, ref m); return m; }
         static float Levels(ST skill) { float l = 0f; P.GetSEMan().ModifySkillLevel(skill, ref l); return l; }
         static float StaminaRegen() { float m = 1f; P.GetSEMan().ModifyStaminaRegen(ref m); return m; }
@@ -165,13 +156,13 @@ namespace Tests
                 var shield = Wear(IT.Shield, ST.Blocking);
                 shield.m_shared.m_blockPower = 10f;
                 shield.m_shared.m_timedBlockBonus = 2f;
-                Assert.DoesNotContain("Parry charge ready", Captured(() => Host.StepSeconds(59.9f)));
-                Assert.Contains("Parry charge ready (1/3)", Captured(() => Host.StepSeconds(0.2f)));
+                Assert.DoesNotContain("Parry charge ready", Game.Output(() => Host.StepSeconds(59.9f)));
+                Assert.Contains("Parry charge ready (1/3)", Game.Output(() => Host.StepSeconds(0.2f)));
 
                 P.m_blocking = true;
                 Host.StepSeconds(1f);
                 float health = P.GetHealth();
-                string said = Captured(() => P.Damage(new HitData { m_damage = new HitData.DamageTypes { m_blunt = 15f } }));
+                string said = Game.Output(() => P.Damage(new HitData { m_damage = new HitData.DamageTypes { m_blunt = 15f } }));
                 Assert.Contains("Parry charge used (0 left)", said);
                 Assert.Equal(health, P.GetHealth());
                 Host.StepSeconds(0.5f);
@@ -190,7 +181,7 @@ namespace Tests
                 Host.Step();
                 var sword = Wear(IT.TwoHandedWeapon, ST.Swords, "Perfect_Blue_Socket");
                 var shield = Wear(IT.Shield, ST.Blocking, "Perfect_Blue_Socket", "Perfect_Blue_Socket");
-                string said = Captured(() => Host.StepSeconds(120f)); // 100 + 266 -> 200%: one every 30 s
+                string said = Game.Output(() => Host.StepSeconds(120f)); // 100 + 266 -> 200%: one every 30 s
                 Assert.Contains("Parry charge ready (3/3)", said);
                 Assert.DoesNotContain("(4/3)", said);
                 Assert.Equal(3, Regex.Matches(said, "Parry charge ready").Count);
@@ -199,7 +190,7 @@ namespace Tests
                 Host.Step();
                 sword.m_customData["jc_sockets"] = "Perfect_Blue_Socket";
                 shield.m_customData["jc_sockets"] = "Perfect_Blue_Socket,Perfect_Blue_Socket";
-                Assert.Contains("Parry charge ready (1/3)", Captured(() => Host.StepSeconds(30.1f)));
+                Assert.Contains("Parry charge ready (1/3)", Game.Output(() => Host.StepSeconds(30.1f)));
             }
             finally { TakeOff(); }
         }

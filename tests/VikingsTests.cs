@@ -30,17 +30,6 @@ namespace Tests
             return Chainloader.PluginInfos["com.valheimnpc.vikings"].Instance.GetType().Assembly.GetType("ValheimNpc." + name);
         }
 
-        // Presses F1 and returns the lines the configuration manager drew.
-        static string F1()
-        {
-            List<string> lines = new List<string>();
-            Action<string> old = GUILayout.Output;
-            GUILayout.Output = lines.Add;
-            try { Host.Type("key F1"); }
-            finally { GUILayout.Output = old; }
-            return string.Join("\n", lines);
-        }
-
         // Runs f with a Viking of that owner (0 = unhired; the local player is 1).
         static void WithViking(long owner, Action<dynamic> f)
         {
@@ -73,7 +62,7 @@ namespace Tests
                 v.RPC_Dismiss(0L, 1L);
                 Assert.Equal(77L, v.GetOwnerId());
             });
-            Assert.Contains("Shared Vikings: on (4 menus, 2 orders shared)", F1());
+            Assert.Contains("Shared Vikings: on (4 menus, 2 orders shared)", Game.Drawn());
         }
 
         [Fact]
@@ -142,7 +131,7 @@ namespace Tests
         {
             var prices = BuildOrders("SwordCelestial_T:50,SwordFire_T:100,Shield_T:50,Helmet_T:10");
             Assert.Equal(new Dictionary<string, int> { ["SwordFire_T"] = 375, ["Shield_T"] = 600, ["Helmet_T"] = 300 }, prices);
-            Assert.Contains("Trader Orders Fix: on (last list: removed 1, raised 3 prices)", F1());
+            Assert.Contains("Trader Orders Fix: on (last list: removed 1, raised 3 prices)", Game.Drawn());
         }
 
         [Fact]
@@ -166,7 +155,7 @@ namespace Tests
         public void ZonesPageFitPacksSeedButtonsIntoSmallerCells()
         {
             Assert.Equal(("34,10 102,10 170,10 238,10 34,84 102,84", 158f), Row());
-            Assert.Contains("Zones Page Fit: on (seed buttons packed tighter)", F1());
+            Assert.Contains("Zones Page Fit: on (seed buttons packed tighter)", Game.Drawn());
             WithSetting(Ours("22 - Zones Page Fit", "Enabled"), false,
                 () => Assert.Equal(("42,10 126,10 210,10 42,102 126,102 210,102", 194f), Row()));
         }
@@ -179,7 +168,7 @@ namespace Tests
             try
             {
                 string text = null;
-                WithSetting(Theirs("Reputation", "BountyTrustThreshold"), -10, () => text = F1());
+                WithSetting(Theirs("Reputation", "BountyTrustThreshold"), -10, () => text = Game.Drawn());
                 Assert.Contains("Trust: <color=#ff6b6b><b>-12</b></color> (Distrusted)  <color=#ff6b6b>· bounty hunters active</color>", text);
                 Assert.Contains("\nStar Rank: <color=#ffd84a><b>", text);
                 var features = System.Text.RegularExpressions.Regex.Matches(text, "^<color=#aaaaaa>([^:<]+): ", System.Text.RegularExpressions.RegexOptions.Multiline).Select(m => m.Groups[1].Value);
@@ -188,7 +177,7 @@ namespace Tests
                     "Zones Page Fit", "Glide XP Fix", "Repair Hotkey", "Missing Text Fix", "Craft Max", "Material Piles", "Home Forge",
                     "Altar Finder", "Ranged Balance", "Gem Rework", "Enchant Rework", "Auto Party" }, features);
                 Player.m_localPlayer = null;
-                Assert.Contains("<color=#aaaaaa>Trust: join a world to see it.</color>", F1());
+                Assert.Contains("<color=#aaaaaa>Trust: join a world to see it.</color>", Game.Drawn());
             }
             finally
             {

@@ -39,24 +39,6 @@ namespace Tests
             return string.Join("\n", buffer.Skip(n));
         }
 
-        static string Capture(Action a)
-        {
-            TextWriter old = System.Console.Out;
-            var sw = new StringWriter();
-            System.Console.SetOut(sw);
-            try { a(); } finally { System.Console.SetOut(old); }
-            return sw.ToString();
-        }
-
-        static string Status()
-        {
-            var sb = new StringBuilder();
-            Action<string> old = GUILayout.Output;
-            GUILayout.Output = s => sb.AppendLine(s);
-            try { Host.Type("key F1"); Host.Step(); } finally { GUILayout.Output = old; }
-            return sb.ToString();
-        }
-
         static List<Vector3> Sites(params string[] names)
         {
             Vector3 me = Player.m_localPlayer.transform.position;
@@ -137,10 +119,10 @@ namespace Tests
             try
             {
                 ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
-                string first = Capture(() => Host.StepSeconds(6f));
+                string first = Game.Output(() => Host.StepSeconds(6f));
                 Assert.Contains("[Center] Eikthyr has fallen. Every Eikthyr's Spirit altar is marked on your map.", first);
                 Assert.Equal(Sites("MeadowsAltar_RtD").OrderBy(p => p.x), pins.Skip(had).Select(p => p.m_pos).OrderBy(p => p.x));
-                Assert.DoesNotContain("has fallen", Capture(() => Host.StepSeconds(7f)));
+                Assert.DoesNotContain("has fallen", Game.Output(() => Host.StepSeconds(7f)));
                 Assert.Equal(had + Sites("MeadowsAltar_RtD").Count, pins.Count);
             }
             finally
@@ -362,7 +344,7 @@ namespace Tests
 
                 net.m_isServer = false;
                 Host.StepSeconds(6f);
-                Assert.Contains("Auto Party: idle (only the host adds people)", Status());
+                Assert.Contains("Auto Party: idle (only the host adds people)", Game.Drawn());
             }
             finally
             {
