@@ -8,18 +8,14 @@ namespace UnityEngine
     {
         public bool richText;
         public int fontSize;
-        public bool wordWrap;
         public GUIStyle() { }
-        public GUIStyle(GUIStyle other) { richText = other.richText; fontSize = other.fontSize; wordWrap = other.wordWrap; }
+        public GUIStyle(GUIStyle other) { richText = other.richText; fontSize = other.fontSize; }
     }
 
     public class GUISkin
     {
         public GUIStyle label = new GUIStyle { fontSize = 14 };
-        public GUIStyle button = new GUIStyle { fontSize = 14 };
     }
-
-    public class GUILayoutOption { }
 
     public static class GUI
     {
@@ -32,19 +28,12 @@ namespace UnityEngine
                 return skinDefault;
             }
         }
-        public static Color color { get; set; } = Color.white;
     }
 
     public static class GUILayout
     {
         public static Action<string> Output = Console.WriteLine;
-        public static void Label(string text, params GUILayoutOption[] options) { Output(text); }
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { Output(text); }
-        public static bool Button(string text, params GUILayoutOption[] options) { Output("[" + text + "]"); return false; }
-        public static void BeginHorizontal(params GUILayoutOption[] options) { }
-        public static void EndHorizontal() { }
-        public static void BeginVertical(params GUILayoutOption[] options) { }
-        public static void EndVertical() { }
-        public static GUILayoutOption ExpandWidth(bool expand) { return new GUILayoutOption(); }
+        public static void Label(string text) { Output(text); }
+        public static void Label(string text, GUIStyle style) { Output(text); }
     }
 }

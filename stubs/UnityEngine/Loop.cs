@@ -1,6 +1,6 @@
 // Stand-in for Unity's player loop, Time and Input: the host calls Loop.Step once a frame; it
-// advances Time, runs due timers, calls Start before a behaviour's first Update, then Update,
-// coroutines, LateUpdate and OnGUI. Input.Press holds keys down for the next frame.
+// advances Time, runs due timers, calls Start before a behaviour's first Update, then Update and
+// OnGUI. Input.Press holds keys down for the next frame.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -13,7 +13,6 @@ namespace UnityEngine
     {
         static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
         static readonly List<KeyValuePair<float, Action>> timers = new List<KeyValuePair<float, Action>>();
-        static readonly List<Coroutine> routines = new List<Coroutine>();
         internal static bool inGui;
 
         public static void Step(float deltaTime = 0.02f)
@@ -26,8 +25,6 @@ namespace UnityEngine
                 if (!b.started) { b.started = true; Call(b, "Start"); }
                 if (b.isActiveAndEnabled && !b.destroyed) Call(b, "Update");
             }
-            foreach (Coroutine c in routines.ToList()) Resume(c);
-            foreach (Behaviour b in Running()) Call(b, "LateUpdate");
             inGui = true;
             foreach (Behaviour b in Running()) Call(b, "OnGUI");
             inGui = false;
@@ -57,25 +54,6 @@ namespace UnityEngine
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
         }
 
-        internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
-        {
-            Coroutine c = new Coroutine { routine = routine, owner = owner };
-            routines.Add(c);
-            Resume(c);
-            return c;
-        }
-        internal static void Stop(MonoBehaviour owner) { routines.RemoveAll(c => c.owner == owner); }
-
-        static void Resume(Coroutine c)
-        {
-            if (c.owner == null) { routines.Remove(c); return; }
-            if (Time.time < c.wakeAt) return;
-            bool more;
-            try { more = c.routine.MoveNext(); }
-            catch (Exception e) { Debug.LogException(e); more = false; }
-            if (!more) { routines.Remove(c); return; }
-            if (c.routine.Current is WaitForSeconds w) c.wakeAt = Time.time + w.seconds;
-        }
     }
 
     public static class Time
@@ -83,18 +61,15 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
-        public static float unscaledDeltaTime { get; private set; }
         public static float realtimeSinceStartup { get { return unscaledTime; } }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
 
         internal static void Advance(float dt)
         {
             frameCount++;
-            unscaledDeltaTime = dt;
             unscaledTime += dt;
-            deltaTime = dt * timeScale;
+            deltaTime = dt;
             time += deltaTime;
         }
     }
@@ -112,9 +87,6 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) { return down.Contains(key); }
         public static bool GetKeyDown(KeyCode key) { return down.Contains(key); }
-        public static bool GetKeyUp(KeyCode key) { return false; }
-        public static bool anyKey { get { return down.Count > 0; } }
-        public static Vector3 mousePosition { get { return Vector3.zero; } }
     }
 
     public enum KeyCode
@@ -131,8 +103,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) { Console.WriteLine(message); }
-        public static void LogWarning(object message) { Console.WriteLine("Warning: " + message); }
-        public static void LogError(object message) { Console.WriteLine("Error: " + message); }
         public static void LogException(Exception e) { Console.WriteLine("Exception: " + e); }
     }
 }

@@ -9,8 +9,8 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum FindObjectsSortMode { None, InstanceID }
-    [Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, DontSave = 52, HideAndDontSave = 61 }
+    public enum FindObjectsSortMode { None }
+
 
     public class Object
     {
@@ -23,7 +23,6 @@ namespace UnityEngine
         public Object() { live.Add(this); }
 
         public virtual string name { get { return objName; } set { objName = value; } }
-        public HideFlags hideFlags { get; set; }
 
         // A field-by-field copy that is a new, live object (Instantiate's first step).
         internal Object Copy()
@@ -121,7 +120,7 @@ namespace UnityEngine
             if (!was && activeInHierarchy) Activate();
         }
 
-        // Awake (and OnEnable) of behaviours that haven't woken yet, down the hierarchy.
+        // Awake of behaviours that haven't woken yet, down the hierarchy.
         internal void Activate()
         {
             if (!activeInHierarchy) return;
@@ -146,9 +145,7 @@ namespace UnityEngine
 
         public Component GetComponent(Type t) { return components.FirstOrDefault(c => !c.destroyed && t.IsInstanceOfType(c)); }
         public T GetComponent<T>() { return (T)(object)GetComponent(typeof(T)); }
-        public bool TryGetComponent<T>(out T c) { c = GetComponent<T>(); return c != null; }
         public Component[] GetComponents(Type t) { return components.Where(c => !c.destroyed && t.IsInstanceOfType(c)).ToArray(); }
-        public T[] GetComponents<T>() { return GetComponents(typeof(T)).Cast<T>().ToArray(); }
 
         internal IEnumerable<GameObject> SelfAndDescendants(bool includeInactive)
         {
@@ -175,11 +172,6 @@ namespace UnityEngine
         }
         public T GetComponentInParent<T>() { return (T)(object)GetComponentInParent(typeof(T)); }
 
-        public static GameObject Find(string name)
-        {
-            return live.OfType<GameObject>().FirstOrDefault(g => !g.destroyed && g.activeInHierarchy && g.name == name);
-        }
-
         internal void Kill()
         {
             foreach (Transform ch in transform.children.ToArray()) ch.gameObject.Kill();
@@ -200,8 +192,6 @@ namespace UnityEngine
         public bool CompareTag(string t) { return go.tag == t; }
         public Component GetComponent(Type t) { return go.GetComponent(t); }
         public T GetComponent<T>() { return go.GetComponent<T>(); }
-        public bool TryGetComponent<T>(out T c) { return go.TryGetComponent(out c); }
-        public T[] GetComponents<T>() { return go.GetComponents<T>(); }
         public Component GetComponentInChildren(Type t, bool includeInactive = false) { return go.GetComponentInChildren(t, includeInactive); }
         public T GetComponentInChildren<T>(bool includeInactive = false) { return go.GetComponentInChildren<T>(includeInactive); }
         public Component[] GetComponentsInChildren(Type t, bool includeInactive = false) { return go.GetComponentsInChildren(t, includeInactive); }
@@ -222,16 +212,7 @@ namespace UnityEngine
     {
         bool isEnabled = true;
         internal bool awoken, started;
-        public bool enabled
-        {
-            get { return isEnabled; }
-            set
-            {
-                if (isEnabled == value) return;
-                isEnabled = value;
-                if (awoken) Loop.Call(this, value ? "OnEnable" : "OnDisable");
-            }
-        }
+        public bool enabled { get { return isEnabled; } set { isEnabled = value; } }
         public bool isActiveAndEnabled { get { return isEnabled && go.activeInHierarchy; } }
 
         internal void Wake()
@@ -239,7 +220,6 @@ namespace UnityEngine
             if (awoken || destroyed) return;
             awoken = true;
             Loop.Call(this, "Awake");
-            if (isEnabled && !destroyed) Loop.Call(this, "OnEnable");
         }
 
         internal override void Kill()
@@ -250,15 +230,5 @@ namespace UnityEngine
         }
     }
 
-    public class MonoBehaviour : Behaviour
-    {
-        public Coroutine StartCoroutine(IEnumerator routine) { return Loop.Start(this, routine); }
-        public void StopAllCoroutines() { Loop.Stop(this); }
-        public void Invoke(string methodName, float time) { Loop.Later(Time.time + time, () => Loop.Call(this, methodName)); }
-        public void CancelInvoke() { }
-    }
-
-    public sealed class Coroutine { internal IEnumerator routine; internal MonoBehaviour owner; internal float wakeAt; }
-    public class YieldInstruction { }
-    public sealed class WaitForSeconds : YieldInstruction { internal float seconds; public WaitForSeconds(float seconds) { this.seconds = seconds; } }
+    public class MonoBehaviour : Behaviour { }
 }

@@ -26,16 +26,9 @@ namespace UnityEngine
         }
     }
 
-    public struct Ray
-    {
-        public Vector3 origin, direction;
-        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
-    }
-
     public struct RaycastHit
     {
         public Collider collider { get; set; }
-        public Vector3 point { get; set; }
         public float distance { get; set; }
         public Transform transform { get { return collider != null ? collider.transform : null; } }
     }
@@ -56,15 +49,9 @@ namespace UnityEngine
                 if ((layerMask & (1 << c.gameObject.layer)) == 0) continue;
                 float t;
                 if (Slab(c.bounds, origin, d, out t) && t <= maxDistance)
-                    hits.Add(new RaycastHit { collider = c, distance = t, point = origin + d * t });
+                    hits.Add(new RaycastHit { collider = c, distance = t });
             }
             return hits.ToArray();
-        }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = -1)
-        {
-            hitInfo = RaycastAll(origin, direction, maxDistance, layerMask).OrderBy(h => h.distance).FirstOrDefault();
-            return hitInfo.collider != null;
         }
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = -1)
@@ -96,11 +83,5 @@ namespace UnityEngine
             t = near;
             return true;
         }
-    }
-
-    public struct LayerMask
-    {
-        public static int GetMask(params string[] layerNames) { return -1; }
-        public static int NameToLayer(string layerName) { return 0; }
     }
 }
