@@ -24,8 +24,6 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
         public abstract object Clamp(object value);
         public abstract string ToDescriptionString();
     }
@@ -34,7 +32,7 @@ namespace BepInEx.Configuration
     {
         public T MinValue { get; }
         public T MaxValue { get; }
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             MinValue = minValue;
             MaxValue = maxValue;
@@ -127,9 +125,7 @@ namespace BepInEx.Configuration
         bool loading;
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
@@ -157,7 +153,7 @@ namespace BepInEx.Configuration
                 entry.SetSerializedValue(text);
                 loading = false;
             }
-            if (SaveOnConfigSet) Save();
+            Save();
             return entry;
         }
 
@@ -171,17 +167,13 @@ namespace BepInEx.Configuration
             return entry != null;
         }
 
-        public ConfigEntryBase this[ConfigDefinition key] { get { return entries[key]; } }
         public ConfigEntryBase this[string section, string key] { get { return entries[new ConfigDefinition(section, key)]; } }
-        public bool ContainsKey(ConfigDefinition key) { return entries.ContainsKey(key); }
-        public int Count { get { return entries.Count; } }
-        public ICollection<ConfigDefinition> Keys { get { return entries.Keys; } }
         public IEnumerator<KeyValuePair<ConfigDefinition, ConfigEntryBase>> GetEnumerator() { return entries.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
 
         internal void OnChanged(ConfigEntryBase entry)
         {
-            if (!loading && SaveOnConfigSet) Save();
+            if (!loading) Save();
         }
 
         public void Reload()

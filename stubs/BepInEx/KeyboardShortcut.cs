@@ -9,7 +9,6 @@ namespace BepInEx.Configuration
     public struct KeyboardShortcut
     {
         readonly KeyCode[] keys;
-        public static readonly KeyboardShortcut Empty = new KeyboardShortcut(KeyCode.None);
 
         public KeyboardShortcut(KeyCode mainKey, params KeyCode[] modifiers)
         {
@@ -18,9 +17,6 @@ namespace BepInEx.Configuration
 
         public KeyCode MainKey { get { return keys != null && keys.Length > 0 ? keys[0] : KeyCode.None; } }
         public IEnumerable<KeyCode> Modifiers { get { return (keys ?? new KeyCode[0]).Skip(1); } }
-
-        public bool IsDown() { return MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey); }
-        public bool IsPressed() { return MainKey != KeyCode.None && Input.GetKey(MainKey) && Modifiers.All(Input.GetKey); }
 
         public override string ToString()
         {
@@ -31,7 +27,7 @@ namespace BepInEx.Configuration
         {
             KeyCode[] parts = text.Split(new[] { '+' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(p => (KeyCode)Enum.Parse(typeof(KeyCode), p.Trim(), true)).ToArray();
-            return parts.Length == 0 ? Empty : new KeyboardShortcut(parts[parts.Length - 1], parts.Take(parts.Length - 1).ToArray());
+            return parts.Length == 0 ? new KeyboardShortcut(KeyCode.None) : new KeyboardShortcut(parts[parts.Length - 1], parts.Take(parts.Length - 1).ToArray());
         }
 
         public override bool Equals(object o) { return o is KeyboardShortcut k && k.ToString() == ToString(); }
