@@ -367,7 +367,7 @@ wind_speed max=50         # was 14, Nordara: 'super buff this bad boy'
                             {
                                 // Parsing uses the invariant culture: "max=2.5" works, while
                                 // "max=2,5" throws and is counted as a problem.
-                                float v = float.Parse(p.Substring(4), CultureInfo.InvariantCulture);
+                                float v = float.Parse(p.Substring(4), NumberStyles.Float, CultureInfo.InvariantCulture);
                                 fMax.SetValue(ef, v); changed++;
                             }
                             else if (p.StartsWith("slots="))

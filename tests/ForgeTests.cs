@@ -88,7 +88,7 @@ namespace Tests
         {
             string path = game.ConfigFile("nordara.demigodmod.enchants.txt"), original = File.ReadAllText(path);
             string edited = original + "gourmet off\ndmg_amp_fire on\nluck slots=Legs,Cape home=Brutes\nclimbing restrictions=none\n"
-                + "swim_speed slots=Legs,Wings\nno_such_enchant off\nscout bogus=1\n";
+                + "swim_speed slots=Legs,Wings\nno_such_enchant off\nscout bogus=1\nstamina_regen max=3,5\ncleanse max=2.5\n";
             try
             {
                 File.WriteAllText(path, edited);
@@ -102,7 +102,9 @@ namespace Tests
                 Assert.Empty((IDictionary)Get(Effect("climbing"), "Restrictions"));
                 Assert.Equal("Legs", string.Join(",", ((IEnumerable)Get(Effect("swim_speed"), "Slots")).Cast<object>()));
                 Assert.Equal(30f, (float?)Get(Effect("swim_speed"), "Max"));
-                Assert.EndsWith("both hands count, 3 problem(s) (see log).", game.Log.Split('\n').Last(l => l.Contains("Enchant Rework applied")).TrimEnd());
+                Assert.Equal(20f, (float?)Get(Effect("stamina_regen"), "Max"));
+                Assert.Equal(2.5f, (float?)Get(Effect("cleanse"), "Max"));
+                Assert.EndsWith("both hands count, 4 problem(s) (see log).", game.Log.Split('\n').Last(l => l.Contains("Enchant Rework applied")).TrimEnd());
                 Assert.Contains("no enchant called 'no_such_enchant'", game.Log);
             }
             finally
