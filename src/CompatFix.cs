@@ -23,8 +23,8 @@ namespace DemigodModTweaks
 
 		private static Harmony ours;
 
-		// patch methods already checked - a patch's verdict never changes
-		private static readonly HashSet<MethodInfo> checkedPatches = new HashSet<MethodInfo>();
+		// patch methods already checked, with their verdict (why broken, or null) - a patch's verdict never changes
+		private static readonly Dictionary<MethodInfo, string> checkedPatches = new Dictionary<MethodInfo, string>();
 
 		// every opcode by its raw value, read from the OpCodes table
 		private static readonly Dictionary<short, OpCode> ops = BuildOpTable();
@@ -101,12 +101,13 @@ namespace DemigodModTweaks
 					foreach (Patch p in new List<Patch>(info.Prefixes.Concat(info.Postfixes).Concat(info.Finalizers)))
 					{
 						MethodInfo pm = p.PatchMethod;
-						// Add runs before the patch is judged, so each patch method is judged once
-						// across all scans and never re-read.
-						if (pm == null || p.owner == "nordara.demigodmod.tweaks" || !checkedPatches.Add(pm)) continue;
+						if (pm == null || p.owner == "nordara.demigodmod.tweaks") continue;
+						// Each patch method is judged once across all scans and its verdict kept,
+						// so a broken one is removed from every method it patches, now and later.
 						// The IL check comes first. The fixed list is consulted only when all of
 						// the IL resolves.
-						string why = FindMissing(pm, 0, new HashSet<MethodBase>()) ?? KnownBrokenReason(pm);
+						string why;
+						if (!checkedPatches.TryGetValue(pm, out why)) checkedPatches[pm] = why = FindMissing(pm, 0, new HashSet<MethodBase>()) ?? KnownBrokenReason(pm);
 						if (why == null) continue;
 						try
 						{

@@ -112,6 +112,15 @@ namespace Tests
         }
 
         [Fact]
+        public void AltarNeedsDevcommandsWhenTheSettingIsOn()
+        {
+            string dir = Host.NewGameDir();
+            File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "nordara.demigodmod.tweaks.cfg"), "[12 - Altar Finder]\nNeeds devcommands = true\n");
+            Assert.Matches("Cheat command altar needs devcommands\nDev commands: True\n\\d+ Swamp Lord altar\\(s\\) in this world. Pinned the nearest. ",
+                Game.RunExample(dir, "altar swamp", "devcommands", "altar swamp"));
+        }
+
+        [Fact]
         public void BossKillRevealsItsAltarsOnceForTheCharacter()
         {
             List<Minimap.PinData> pins = Minimap.instance.m_pins;
@@ -366,15 +375,21 @@ namespace Tests
             Assert.Contains(removed + "AlchemyXp.Postfix (mod 'com.odinplus.potionsplus') from Player.RaiseSkill. It calls 'Void Player.RaiseSkill(System.String, Single)'", game.Log);
             Assert.Contains(removed + "ApplyAlchemySkillOnAlchemyTableCrafting.Prefix (mod 'com.odinplus.potionsplus') from Player.RaiseSkill. It calls a game method changed by the Valheim 1.0.21 update (known issue in PotionsPlus 4.3.9)", game.Log);
             Assert.Contains(removed + "ApplyAlchemySkillOnAlchemyTableCrafting.Postfix", game.Log);
-            Assert.Equal(3, Count(game.Log, removed));
+            Assert.Contains(removed + "ApplyAlchemySkillOnAlchemyTableCrafting.Prefix (mod 'com.odinplus.potionsplus') from Player.GetSkillFactor.", game.Log);
+            Assert.Equal(5, Count(game.Log, removed));
+            Assert.Equal("5 broken patch(es) removed (see log)", AccessTools.Method("DemigodModTweaks.CompatFix:Status").Invoke(null, null));
 
-            Patches onRaise = Harmony.GetPatchInfo(raise);
-            Assert.True(onRaise == null || onRaise.Prefixes.Concat(onRaise.Postfixes).All(p => p.owner != "com.odinplus.potionsplus"));
+            foreach (MethodInfo target in new[] { raise, AccessTools.Method(typeof(Player), "GetSkillFactor") })
+            {
+                Patches onTarget = Harmony.GetPatchInfo(target);
+                Assert.True(onTarget == null || onTarget.Prefixes.Concat(onTarget.Postfixes).All(p => p.owner != "com.odinplus.potionsplus"));
+            }
             Patches onInit = Harmony.GetPatchInfo(AccessTools.Method(typeof(Terminal), "InitTerminal"));
             Assert.Contains(onInit.Postfixes, p => p.owner == "com.odinplus.potionsplus");
             Assert.Contains(onInit.Postfixes, p => p.owner == "nordara.demigodmod.tweaks");
             Assert.Equal("PotionsPlus 4.3.9: alchemy potions", Run("potions"));
             Player.m_localPlayer.RaiseSkill(Skills.SkillType.Cooking, 0f);
+            Player.m_localPlayer.GetSkillFactor(Skills.SkillType.Cooking);
         }
 
         [Fact]

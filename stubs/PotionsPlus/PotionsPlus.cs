@@ -1,7 +1,10 @@
 // Stand-in for the PotionsPlus mod at 4.3.9, built against an older game: a good patch (its console
-// command), two patches on the known-broken list, and one whose body calls a game member that is gone.
+// command), two patches on the known-broken list (each on two game methods), and one whose body
+// calls a game member that is gone.
 using BepInEx;
 using HarmonyLib;
+using System.Collections.Generic;
+using System.Reflection;
 using UnityEngine;
 
 namespace PotionsPlus
@@ -20,9 +23,10 @@ namespace PotionsPlus
             }
         }
 
-        [HarmonyPatch(typeof(Player), nameof(Player.RaiseSkill), typeof(Skills.SkillType), typeof(float))]
+        [HarmonyPatch]
         static class ApplyAlchemySkillOnAlchemyTableCrafting
         {
+            static IEnumerable<MethodBase> TargetMethods() => new[] { AccessTools.Method(typeof(Player), nameof(Player.RaiseSkill), new[] { typeof(Skills.SkillType), typeof(float) }), AccessTools.Method(typeof(Player), "GetSkillFactor") };
             static void Prefix(Skills.SkillType skill) { Debug.Log("PotionsPlus: raising " + skill); }
             static void Postfix(Skills.SkillType skill) { Debug.Log("PotionsPlus: raised " + skill); }
         }

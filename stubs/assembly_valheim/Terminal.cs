@@ -48,6 +48,7 @@ public class Terminal : MonoBehaviour
 
     public static readonly Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
     static bool m_terminalInitialized;
+    static bool m_cheat;
 
     protected bool m_focused;
     public List<string> m_chatBuffer = new List<string>();
@@ -66,6 +67,11 @@ public class Terminal : MonoBehaviour
         {
             foreach (ConsoleCommand c in commands.Values) args.Context.AddString(c.Command + " " + c.Description);
         });
+        new ConsoleCommand("devcommands", "toggle cheats", args =>
+        {
+            m_cheat = !m_cheat;
+            args.Context.AddString("Dev commands: " + m_cheat);
+        });
     }
 
     public void AddString(string text)
@@ -78,8 +84,9 @@ public class Terminal : MonoBehaviour
     {
         ConsoleEventArgs args = new ConsoleEventArgs(text, this);
         ConsoleCommand command;
-        if (args.Length > 0 && commands.TryGetValue(args[0].ToLowerInvariant(), out command)) command.m_action(args);
-        else AddString("Unknown command " + text);
+        if (args.Length == 0 || !commands.TryGetValue(args[0].ToLowerInvariant(), out command)) AddString("Unknown command " + text);
+        else if (command.IsCheat && !m_cheat) AddString("Cheat command " + command.Command + " needs devcommands");
+        else command.m_action(args);
     }
 }
 
