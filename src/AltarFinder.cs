@@ -289,10 +289,10 @@ namespace DemigodModTweaks
         // confirmed by a FarmHeimFarmer component on the location's prefab.
         private static string FarmerLocationName()
         {
-            // Only a successful lookup is cached. A failed one leaves farmerLoc null, so the next
-            // call scans again.
-            if (farmerLoc != null) return farmerLoc;
-            if (ZoneSystem.instance == null) return null;
+            // Only a successful lookup is cached, for the world whose locations hold it. A failed
+            // one, or another world loaded since, makes the next call scan again.
+            if (ZoneSystem.instance == null) return farmerLoc;
+            if (farmerLoc != null && ZoneSystem.instance.m_locations.Contains(farmerZone as ZoneSystem.ZoneLocation)) return farmerLoc;
             Type farmerType = AccessTools.TypeByName("FarmHeimFarmer");     // component is on the zone prefab asset
             ZoneSystem.ZoneLocation best = null;
             int bestScore = 0;

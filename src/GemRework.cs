@@ -394,7 +394,7 @@ namespace DemigodModTweaks
         private static bool BeforeUseAmmo(Humanoid ___m_character, ItemDrop.ItemData ___m_weapon, ref ItemDrop.ItemData ___m_ammoItem, ref ItemDrop.ItemData ammoItem, ref bool __result)
         {
             Player p = ___m_character as Player;
-            if (p == null || ___m_weapon == null) return true; // vanilla for monsters
+            if (p == null || ___m_weapon == null || string.IsNullOrEmpty(___m_weapon.m_shared.m_ammoType)) return true; // vanilla for monsters and weapons without ammo
             float ammoPct = Mathf.Min(Power(p, AmmoSaver) + Power(p, SpareAmmo) + Power(p, CharmAmmo), CapAmmo.Value);
             // The roll succeeds with chance ammoPct / 100. At the 50% cap, half of all shots are
             // saved.

@@ -20,6 +20,7 @@ namespace DemigodModTweaks
         private static GameObject clone;
         private static GameObject holder;
         private static bool inHammer;
+        private static bool failed;
 
         internal static void Bind(ConfigFile cfg)
         {
@@ -54,7 +55,7 @@ namespace DemigodModTweaks
 
         internal static void Tick()
         {
-            if (!Enabled.Value || ZNetScene.instance == null) return;
+            if (!Enabled.Value || failed || ZNetScene.instance == null) return;
             if (clone == null)
             {
                 // Tick keeps retrying because foe_forge may not be registered yet when
@@ -138,8 +139,9 @@ namespace DemigodModTweaks
             {
                 state = "off (error, see log)";
                 Plugin.Log.LogError("Home Forge failed: " + e);
-                // Turning Enabled off stops Tick from retrying a failing clone every frame.
-                Enabled.Value = false;
+                // Stops Tick from retrying a failing clone every frame, for this session only:
+                // the Enabled setting in the file is left as the user set it.
+                failed = true;
                 return false;
             }
         }
