@@ -67,7 +67,7 @@ namespace Example
             player.GetInventory().AddItem(hammerItem);
             WorldForge.Build();
             WorldBuilding.Build();
-            WorldWorld.AddGear();
+            WorldGear.AddGear();
         }
 
         // A prefab: kept under an inactive root, so it never wakes or updates itself.

@@ -11,8 +11,7 @@ namespace Example
             ObjectDB db = ObjectDB.instance;
             foreach (string trophy in new[] { "TrophyDeer", "TrophyGreydwarf", "TrophyEikthyr", "TrophyBonemass" })
                 db.m_items.Add(World.Item(trophy, "$item_" + trophy.ToLowerInvariant(), ItemDrop.ItemData.ItemType.Trophy, 20));
-            GameObject iron = World.Item("Iron", "$item_iron", ItemDrop.ItemData.ItemType.Material, 30);
-            db.m_items.Add(iron);
+            db.m_items.Add(World.Item("Iron", "$item_iron", ItemDrop.ItemData.ItemType.Material, 30));
             Tool(db, "AxeBronze", Skills.SkillType.WoodCutting, 2, 40f, "Bronze");
             Tool(db, "PickaxeBronze", Skills.SkillType.Pickaxes, 2, 33f, "Bronze");
             Tool(db, "PickaxeIron", Skills.SkillType.Pickaxes, 3, 40f, "Iron");

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace Example
 {
-    public static class WorldWorld
+    public static class WorldGear
     {
         public static void AddGear()
         {
