@@ -330,7 +330,7 @@ namespace DemigodModTweaks
             p.m_customData[KEY] = sb.ToString();
             Recompute();
             if (rank > oldRank)
-                ((Character)p).Message(MessageHud.MessageType.Center,
+                p.Message(MessageHud.MessageType.Center,
                     "Star Rank " + rank + "!  +" + Math.Round(DamageBonus(rank) * 100f) + "% damage, +" + Math.Round(ArmorBonus(rank)) + " armor",
                     0, null);
         }

@@ -153,7 +153,7 @@ namespace DemigodModTweaks
                         // n counts only the written requirements, so skipped nulls never leave a
                         // stray comma.
                         if (n++ > 0) sb.Append(',');
-                        sb.Append("{\"prefab\":").Append(Q(((UnityEngine.Object)req.m_resItem).name)).Append(',')
+                        sb.Append("{\"prefab\":").Append(Q(req.m_resItem.name)).Append(',')
                           .Append("\"name\":").Append(Q(L(req.m_resItem.m_itemData.m_shared.m_name))).Append(',')
                           .Append("\"amount\":").Append(req.m_amount).Append(',')
                           .Append("\"perLevel\":").Append(req.m_amountPerLevel).Append('}');

@@ -251,7 +251,7 @@ namespace DemigodModTweaks
             long key = p.GetPlayerID();
             // A player ID of 0 falls back to the Unity instance ID. Players without an ID still
             // get their own cache entry.
-            if (key == 0L) key = ((UnityEngine.Object)p).GetInstanceID();
+            if (key == 0L) key = p.GetInstanceID();
             Dictionary<string, float> per;
             if (!cache.TryGetValue(key, out per)) { per = new Dictionary<string, float>(); cache[key] = per; }
             float v;
@@ -283,7 +283,7 @@ namespace DemigodModTweaks
             float v = Power(p, effect);
             // The one-handed share is applied only when the weapon held right now is one-handed.
             // For example, power 12 at 0.67 gives 8.04.
-            if (v > 0f && OneHanded(((Humanoid)p).GetCurrentWeapon())) v *= OneHandFactor.Value;
+            if (v > 0f && OneHanded(p.GetCurrentWeapon())) v *= OneHandFactor.Value;
             return v;
         }
 
@@ -305,7 +305,7 @@ namespace DemigodModTweaks
             Player p = PlayerOf(___m_character);
             if (p == null) return;
             float pct = Power(p, Scholar) + Power(p, CharmScholar);
-            ItemDrop.ItemData w = ((Humanoid)p).GetCurrentWeapon();
+            ItemDrop.ItemData w = p.GetCurrentWeapon();
             if (w != null && w.m_shared.m_skillType == skill) pct += WeaponPart(p, WeaponScholar);
             if (skill == Skills.SkillType.Blocking) pct += Power(p, GuardScholar);
             if (skill == Skills.SkillType.Pickaxes || skill == Skills.SkillType.WoodCutting || skill == Skills.SkillType.Farming)
@@ -321,7 +321,7 @@ namespace DemigodModTweaks
             Player p = PlayerOf(___m_character);
             if (p == null) return;
             float lv = 0f;
-            ItemDrop.ItemData w = ((Humanoid)p).GetCurrentWeapon();
+            ItemDrop.ItemData w = p.GetCurrentWeapon();
             if (w != null && w.m_shared.m_skillType == skill) lv += WeaponPart(p, WeaponMastery);
             if (skill == Skills.SkillType.Blocking) lv += Power(p, GuardMastery) + Power(p, BulwarkMastery);
             if (skill == Skills.SkillType.Pickaxes || skill == Skills.SkillType.WoodCutting || skill == Skills.SkillType.Farming || skill == Skills.SkillType.Cooking)
@@ -401,7 +401,7 @@ namespace DemigodModTweaks
             if (ammoPct <= 0f || UnityEngine.Random.value >= ammoPct / 100f) return true;
             // On a saved shot, matching ammo is still looked up so the attack has something to
             // fire.
-            ItemDrop.ItemData ammo = ((Humanoid)p).GetInventory().GetAmmoItem(___m_weapon.m_shared.m_ammoType, null);
+            ItemDrop.ItemData ammo = p.GetInventory().GetAmmoItem(___m_weapon.m_shared.m_ammoType, null);
             // With no ammo found, the original method runs and fails the normal way instead of the
             // shot being faked.
             if (ammo == null) return true; // vanilla: let it fail the normal way
@@ -429,7 +429,7 @@ namespace DemigodModTweaks
             Player p = Player.m_localPlayer;
             // The item has no owner here, so the bonus is applied only when this item is the local
             // player's current weapon.
-            if (p == null || ((Humanoid)p).GetCurrentWeapon() != __instance) return;
+            if (p == null || p.GetCurrentWeapon() != __instance) return;
             float pct = Mathf.Min(Power(p, SwiftReload), CapDrawReload.Value);
             // Loading time is divided, not cut by a flat amount. At 8%, a time t becomes t / 1.08.
             if (pct > 0f) __result /= 1f + pct / 100f;
@@ -440,7 +440,7 @@ namespace DemigodModTweaks
             Player p = c as Player;
             // Only player attacks are changed. Other animations keep their speed.
             if (p == null || !p.InAttack()) return speed;
-            ItemDrop.ItemData w = ((Humanoid)p).GetCurrentWeapon();
+            ItemDrop.ItemData w = p.GetCurrentWeapon();
             // Bows and crossbows are skipped here, because their speed comes from Swift Draw and
             // Swift Reload instead.
             if (w != null && (w.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow || w.m_shared.m_skillType == Skills.SkillType.Crossbows)) return speed;
@@ -544,7 +544,7 @@ namespace DemigodModTweaks
             // This set collects the items seen this tick, so entries for items no longer equipped
             // can be removed afterwards.
             HashSet<ItemDrop.ItemData> now = new HashSet<ItemDrop.ItemData>();
-            foreach (ItemDrop.ItemData item in ((Humanoid)p).GetInventory().GetEquippedItems())
+            foreach (ItemDrop.ItemData item in p.GetInventory().GetEquippedItems())
             {
                 if (item == null || !item.m_shared.m_useDurability) continue;
                 now.Add(item);

@@ -122,7 +122,7 @@ namespace DemigodModTweaks
                         var slotAdd = slots.GetType().GetMethod("Add");
                         // Enum.Parse throws on a slot, home or category name the forge doesn't
                         // define, and that stops the whole registration.
-                        foreach (var nm in d.Slots) ((MethodBase)slotAdd).Invoke(slots, new object[] { Enum.Parse(slotT, nm) });
+                        foreach (var nm in d.Slots) slotAdd.Invoke(slots, new object[] { Enum.Parse(slotT, nm) });
                         B("Slots").SetValue(made, slots);
                         B("Restrictions").SetValue(made, Activator.CreateInstance(B("Restrictions").FieldType));
                         // A Max of 0 in a Def keeps the template's own Max.
@@ -136,7 +136,7 @@ namespace DemigodModTweaks
                         if (catEnumT != null && B("Category") != null && B("Category").FieldType == catEnumT)
                             B("Category").SetValue(made, Enum.Parse(catEnumT, d.Category));
                         if (B("Lowers") != null) B("Lowers").SetValue(made, false);
-                        ((MethodBase)add).Invoke(cat, new[] { made });
+                        add.Invoke(cat, new[] { made });
                         added++;
                     }
                     // Read from the stored effect, whether new or found already present. That way

@@ -43,7 +43,7 @@ namespace UnityEngine
                 map[c] = k;
             }
             foreach (Transform ch in st.children)
-                ((GameObject)CopyTree(ch.gameObject, map)).transform.SetParent(t, false);
+                CopyTree(ch.gameObject, map).transform.SetParent(t, false);
             return g;
         }
 
