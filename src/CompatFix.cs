@@ -101,7 +101,7 @@ namespace DemigodModTweaks
 					foreach (Patch p in new List<Patch>(info.Prefixes.Concat(info.Postfixes).Concat(info.Finalizers)))
 					{
 						MethodInfo pm = p.PatchMethod;
-						if (pm == null || p.owner == "nordara.demigodmod.tweaks") continue;
+						if (pm == null || p.owner == Plugin.GUID) continue;
 						// Each patch method is judged once across all scans and its verdict kept,
 						// so a broken one is removed from every method it patches, now and later.
 						// The IL check comes first. The fixed list is consulted only when all of

@@ -100,7 +100,7 @@ namespace DemigodModTweaks
                 : AccessTools.Method(nemesis, "LevelSystemDetermineNemesisInfluence");
             if (m == null)
             {
-                if (Chainloader.PluginInfos.ContainsKey("MidnightsFX.StarLevelSystem"))
+                if (Chainloader.PluginInfos.ContainsKey(Plugin.SLS_GUID))
                     Plugin.Log.LogError("Nemesis method not found in Star Level System; Nemesis By Distance is OFF.");
                 else
                     Plugin.Log.LogInfo("Star Level System isn't installed in this profile; Nemesis By Distance is off.");

@@ -203,8 +203,8 @@ namespace DemigodModTweaks
 
         private static Sprite Icon()
         {
-            GameObject build = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab("TrophyEikthyr") : null;
-            ItemDrop drop = build != null ? build.GetComponent<ItemDrop>() : null;
+            GameObject trophy = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab("TrophyEikthyr") : null;
+            ItemDrop drop = trophy != null ? trophy.GetComponent<ItemDrop>() : null;
             if (drop != null && drop.m_itemData.m_shared.m_icons.Length > 0) return drop.m_itemData.m_shared.m_icons[0];
             return null;
         }

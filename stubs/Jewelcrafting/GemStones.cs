@@ -44,7 +44,7 @@ namespace Jewelcrafting
         // Whether some effect gives this gem's colour power in an equipment slot.
         public static bool GemHasEffectInOpenEquipment(ItemDrop.ItemData item)
         {
-            return item != null && Prefabs.TryGetValue(item.m_shared.m_name, out string prefab) && Parse(prefab, out string colour, out int tier)
+            return item != null && Prefabs.TryGetValue(item.m_shared.m_name, out string prefab) && Parse(prefab, out string colour, out _)
                 && API.Table.Values.Any(byColour => byColour.TryGetValue(colour, out API.Entry e) && e.Slots.Count > 0);
         }
 
