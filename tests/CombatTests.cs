@@ -294,8 +294,7 @@ namespace Tests
             {
                 multiplier.BoxedValue = 2f;
                 long[] s0 = session();
-                int[] r = roll();
-                Assert.Equal(new[] { 10, 2, 10, 10 }, r);
+                Assert.Equal(new[] { 10, 2, 10, 10 }, roll());
                 long[] s1 = session();
                 Assert.Equal(new long[] { s0[0] + 40, s0[1] + 20 }, s1);
 

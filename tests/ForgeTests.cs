@@ -122,7 +122,7 @@ namespace Tests
             string[] ids = { "conv_fire", "conv_frost", "conv_lightning", "conv_poison", "conv_spirit", "conv_slash", "conv_pierce", "conv_blunt",
                 "tool_edge", "blood_bound", "spell_bound", "cleanse", "second_wind", "eitr_siphon", "bloodthirst", "ward", "mistform", "elem_resist" };
             foreach (string id in ids) Assert.Same(Effect(id), effects[(int)Get(Effect(id), "Index")]);
-            Assert.Equal(effects.Count - 18, (int)Get(Effect("conv_fire"), "Index"));
+            Assert.Equal(effects.Count - ids.Length, (int)Get(Effect("conv_fire"), "Index"));
             Assert.Equal("Fire conversion", Localization.instance.Localize("$foe_effect_conv_fire"));
             Assert.StartsWith("Chance when hit: a bubble shield", Localization.instance.Localize("$foe_effect_desc_ward"));
 
